@@ -1,0 +1,92 @@
+using LanleVex.App.Navigation;
+using Telsavex.Core.Security;
+using LanleVex.App.Services;
+using LanleVex.App.Services.Interface;
+using System;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+using static LanleVex.App.Views.MessageBox.ConfirmBoxType1;
+
+namespace LanleVex.App.Views.Fragments
+{
+    /// <summary>
+    /// NavigationPanel.xaml에 대한 상호 작용 논리
+    /// </summary>
+    public partial class NavigationPanel : UserControl
+    {
+        private readonly IDialogService _dialogService;
+
+        public NavigationPanel()
+        {
+            InitializeComponent();
+
+            _dialogService = new DialogService();
+
+            // 최초 표시
+            ApplyCurrentPage();
+
+            // The handler stays subscribed to the app-wide state for the lifetime of App.State.
+            // Each new panel adds one more handler.
+            App.State.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(App.State.CurrentPage))
+                    ApplyCurrentPage();
+            };
+        }
+
+        /// <summary>
+        /// Marks one navigation button as "Selected" through its Tag. A null page counts as the
+        /// service page, so that button is highlighted before the first navigation.
+        /// </summary>
+        private void ApplyCurrentPage()
+        {
+            var page = App.State.CurrentPage;
+
+            SERVICE.Tag = page == null || page is ServiceView || page is ServiceDetailView
+                                ? "Selected"
+                                : null;
+
+            NOTICE.Tag = page is NoticeView || page is NoticeDetailView
+                                ? "Selected"
+                                : null;
+
+            SETTING.Tag = page is SettingView
+                                ? "Selected"
+                                : null;
+        }
+
+        private async void ServiceButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (Application.Current.MainWindow is MainWindow main)
+            {
+                // Service navigation goes through PageFactory, while notice and settings create a
+                // new view on every click.
+                await main.NavigateToPage(PageFactory.CreateServiceEntry(), isback:false);
+            }
+        }
+        
+        private async void NoticeButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (Application.Current.MainWindow is MainWindow main)
+            {
+                await main.NavigateToPage(new NoticeView(), isback:false);
+            }
+        }
+
+        private async void SettingButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (Application.Current.MainWindow is MainWindow main)
+            {
+                await main.NavigateToPage(new SettingView(), isback: false);
+            }
+        }
+
+        private void HomePageLink_Click(object sender, RoutedEventArgs e)
+        {
+            // A null HomeURL becomes an empty string, which Process.Start rejects with an
+            // exception instead of opening anything.
+            Process.Start(SecureSettings.Options.HomeURL ?? "");
+        }
+    }
+}
