@@ -46,6 +46,8 @@ namespace Telsavex.Core.API
                 HttpMethod.Post,
                 body
             );
+
+            IsLoggedIn = true;
         }
 
         /// <summary>

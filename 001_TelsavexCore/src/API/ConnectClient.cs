@@ -9,7 +9,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
-using static Telsavex.Core.Constants;
+using Telsavex.Core.Constants;
 namespace Telsavex.Core.API
 {
     /// <summary>

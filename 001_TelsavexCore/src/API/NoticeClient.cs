@@ -72,12 +72,13 @@ namespace Telsavex.Core.API
                 ProcessTokenRefresh(response);
 
                 var json = await response.Content.ReadAsStringAsync();
-                // Any body containing "Error", including a notice whose title or content has that
-                // word, is treated as a failure.
-                if (json.Contains("Error"))
+                // The response's own status decides failure, so a notice whose text has the word
+                // "Error" still opens.
+                var detail = JsonConvert.DeserializeObject<ApiModels.NoticeDetailRoot>(json);
+                if (detail == null || !detail.Status)
                     return null;
 
-                return JsonConvert.DeserializeObject<ApiModels.NoticeDetailRoot>(json);
+                return detail;
             }
             catch (Exception ex)
             {

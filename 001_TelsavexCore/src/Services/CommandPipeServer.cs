@@ -120,8 +120,8 @@ namespace Telsavex.Core.Services
                 return;
             }
 
-            // The action is lower-cased, so a subscription ID taken from it reaches SubId in lower
-            // case.
+            // The action is lower-cased for matching; a subscription ID is taken from parts[1] as
+            // typed.
             var action = parts[1].ToLower();
             var args = parts.Count > 2 ? parts.Skip(2).ToArray() : Array.Empty<string>();
 
@@ -153,7 +153,7 @@ namespace Telsavex.Core.Services
                     if (args.Length > 1 && args[0].Equals("connect", StringComparison.OrdinalIgnoreCase))
                     {
                         model.Cmd = args[0];
-                        model.SubId = action;
+                        model.SubId = parts[1];
                         // args.Length > 1 already holds here, so reading args[1] cannot go out of
                         // range.
                         if (args.Length > 0 && !string.IsNullOrWhiteSpace(args[1]))

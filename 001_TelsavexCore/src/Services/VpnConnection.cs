@@ -1,6 +1,6 @@
 using DotRas;
 using Telsavex.Core.API;
-using Telsavex.Core.API.ApiModels;
+using static Telsavex.Core.API.ApiModels;
 using Telsavex.Core.Constants;
 using Telsavex.Core.Models;
 using Telsavex.Core.Services.Connect;
