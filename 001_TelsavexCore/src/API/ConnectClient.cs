@@ -166,9 +166,9 @@ namespace Telsavex.Core.API
                     {
                         if (VPNProtocol.OpenVPN.Equals(protocol))
                         {
-                            // Split on '\n' only, then WriteLine adds Environment.NewLine, so
-                            // "a\r\nb" is written as "a\r\r\nb\r\n".
-                            var lines = accessInfo.Cert.Split('\n');
+                            // Split on '\n' and each line's trailing '\r' dropped, so CRLF and LF
+                            // text are both written once per line.
+                            var lines = accessInfo.Cert.Split('\n').Select(l => l.TrimEnd('\r'));
 
                             // Fixed file name, so every connection overwrites the previous file.
                             certPath = Path.Combine(basePath, "Key", "ovpn.ovpn");
@@ -184,7 +184,7 @@ namespace Telsavex.Core.API
                         }
                         else if (VPNProtocol.IKEV2.Equals(protocol))
                         {
-                            var lines = accessInfo.Cert.Split('\n');
+                            var lines = accessInfo.Cert.Split('\n').Select(l => l.TrimEnd('\r'));
 
                             certPath = Path.Combine(basePath, "Key", "cert.crt");
 

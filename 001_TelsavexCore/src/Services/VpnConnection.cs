@@ -269,11 +269,10 @@ namespace Telsavex.Core.Services
 
                         if (_currentSession.AccessInfo.Sip != null)
                         {
-                            // Adds an allow rule and then removes rules named after the product;
-                            // both share Application.ProductName as name, so the order decides
-                            // which survives.
-                            Firewall.CreateApplicationFirewallRule(Application.ProductName, Application.ExecutablePath, $"{_entryName}Module");
+                            // Removes the old rules named after the product, then adds the allow
+                            // rule under the same name, so exactly the new rule is left.
                             Firewall.RemoveApplicationFirewallRule(Application.ProductName);
+                            Firewall.CreateApplicationFirewallRule(Application.ProductName, Application.ExecutablePath, $"{_entryName}Module");
                             Ip4RouteTable.RoutePrint();
                             Ip4RouteTable.RouteExists(_currentSession.AccessInfo.Sip);
                         }

@@ -16,11 +16,10 @@ namespace Telsavex.Core.Services.Connect
         /// </summary>
         public static void CreateApplicationFirewallRule(string applicationName, string applicationFilePath, string description)
         {
-            Type progID = Type.GetTypeFromProgID("HNetCfg.FWRule");
-            Type type2 = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
-
             try
             {
+                Type progID = Type.GetTypeFromProgID("HNetCfg.FWRule");
+                Type type2 = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
                 INetFwRule fwRule = (INetFwRule)Activator.CreateInstance(progID);
                 INetFwPolicy2 policy = (INetFwPolicy2)Activator.CreateInstance(type2);
 
@@ -48,11 +47,10 @@ namespace Telsavex.Core.Services.Connect
         /// </summary>
         public static void RemoveApplicationFirewallRule(string applicationName)
         {
-            Type progID = Type.GetTypeFromProgID("HNetCfg.FWRule");
-            Type type2 = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
-
             try
             {
+                Type progID = Type.GetTypeFromProgID("HNetCfg.FWRule");
+                Type type2 = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
                 INetFwRule fwRule = (INetFwRule)Activator.CreateInstance(progID);
                 INetFwPolicy2 policy = (INetFwPolicy2)Activator.CreateInstance(type2);
 

@@ -209,12 +209,13 @@ public class OpenVpnConnector
                 return openVpnManagement.GetPid();
             });
 
-            // On timeout the TAP adapter is disabled, removed and reinstalled, and false is
-            // returned. ovpn.exe receives no signal on this path.
+            // On timeout ovpn.exe is killed, then the TAP adapter is disabled, removed and
+            // reinstalled, and false is returned.
             if (await Task.WhenAny(pidTask, Task.Delay(2000)) != pidTask)
             {
                 LogManager.Instance.Log("[실패] PID response timeout. ovpn.exe 강제 종료 시도.");
                 //연결 실패시 강제종료 이후 TapAdapter 재 설치
+                ForceKillovpn();
                 TapwindowInitialize();
                 return false;
             }
@@ -440,9 +441,8 @@ public class OpenVpnConnector
                 }
                 catch (Exception e)
                 {
-                    // A failed kill leaves the loop, so later processes in the list are not
-                    // killed. The outer catch logs the failure.
-                    throw e;
+                    // A failed kill is logged and the loop goes on with the rest of the list.
+                    LogManager.Instance.Log($"ForceKillovpn Error ({process.Id}): " + e.Message);
                 }
             }
 

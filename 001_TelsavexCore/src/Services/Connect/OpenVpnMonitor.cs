@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Telsavex.Core.Constants;
 using Telsavex.Core.Models;
+using Telsavex.Core.Security;
 using Telsavex.Core.Utils;
 
 #endregion
@@ -30,7 +31,7 @@ public class OpenVpnMonitor
     /// </summary>
     public event EventHandler<(VpnConnectionStatus, VpnSessionContext)> OnStatusChanged;
     /// <summary>
-    /// This is a field, so failed checks keep counting across stop and start.
+    /// Reset by StartMonitoring, so each monitoring run counts its failed checks from zero.
     /// </summary>
     private int netFailCount = 0;
 
@@ -65,6 +66,7 @@ public class OpenVpnMonitor
 
         _cts = new();
         var token = _cts.Token;
+        netFailCount = 0;
 
         Task.Run(async () =>
         {
@@ -195,7 +197,7 @@ public class OpenVpnMonitor
             {
                 // The ping timeout is in milliseconds. A failed ping or a ping exception falls
                 // through to the HTTP check.
-                var reply = await ping.SendPingAsync("8.8.8.8", pingTimeoutSecond);//최대 1초 대기
+                var reply = await ping.SendPingAsync(SecureSettings.Options.PingTarget, pingTimeoutSecond);//최대 1초 대기
                 if (reply.Status == IPStatus.Success)
                 {
                     return true;
@@ -210,7 +212,7 @@ public class OpenVpnMonitor
         try
         {
             //HTTP 응답으로 인터넷 연결 확인
-            var response = await http.GetAsync("https://www.gstatic.com/generate_204", token);
+            var response = await http.GetAsync(SecureSettings.Options.InternetCheckURL, token);
             // Only 204 No Content counts as reachable.
             return response.StatusCode == System.Net.HttpStatusCode.NoContent;
         }

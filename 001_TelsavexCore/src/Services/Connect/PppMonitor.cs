@@ -1,5 +1,6 @@
 using Telsavex.Core.Constants;
 using Telsavex.Core.Models;
+using Telsavex.Core.Security;
 using Telsavex.Core.Utils;
 using DotRas;
 using System;
@@ -135,7 +136,7 @@ namespace Telsavex.Core.Services.Connect
             try
             {
                 using var ping = new Ping();
-                var reply = await ping.SendPingAsync("8.8.8.8", pingTimeoutSecond);
+                var reply = await ping.SendPingAsync(SecureSettings.Options.PingTarget, pingTimeoutSecond);
                 if (reply.Status == IPStatus.Success) return true;
             }
             catch (Exception ex)
@@ -145,7 +146,7 @@ namespace Telsavex.Core.Services.Connect
 
             try
             {
-                var resp = await http.GetAsync("https://www.gstatic.com/generate_204", token);
+                var resp = await http.GetAsync(SecureSettings.Options.InternetCheckURL, token);
                 return resp.StatusCode == System.Net.HttpStatusCode.NoContent;
             }
             catch (Exception ex)

@@ -224,6 +224,7 @@ namespace Telsavex.Core.Services.Connect
             {
                 // 인증서 저장할 파일 경로
                 CertPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Key", "cert.crt");
+                File.WriteAllText(CertPath,certContent);
 
 
                 // 기존 인증서 삭제 (같은 Subject 찾아서)
@@ -235,9 +236,6 @@ namespace Telsavex.Core.Services.Connect
                     Certification.RemoveCertificate(StoreLocation.LocalMachine, StoreName.Root, existingCert);
                 }
                 Certification.InstallCertificate(StoreLocation.LocalMachine, StoreName.Root, CertPath, _parent.GetAccessInfo("VPNDomain"), true);
-
-
-                File.WriteAllText(CertPath,certContent);
             }
             catch (Exception ex)
             {

@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Telsavex.Core.API;
+using Telsavex.Core.Security;
+using Telsavex.Core.Utils;
+using Xunit;
+
+namespace Telsavex.Core.Tests
+{
+    /// <summary>
+    /// The clients the pages and the start call, against the stand-in backend after a login.
+    /// </summary>
+    public class ApiClientTests
+    {
+        public ApiClientTests()
+        {
+            _ = TestBackend.Server;
+            new AuthClient().Login("demo", "demo1234").GetAwaiter().GetResult();
+        }
+
+        [Fact]
+        public async Task Services_Second_Page_And_Detail()
+        {
+            var client = new ServiceClient();
+            var second = await client.FetchServices(2, 20);
+            Assert.True(second.Status);
+            Assert.Equal(2, second.Pagination.TotalPages);
+            Assert.Equal(5, second.Data.Count);
+            Assert.Equal("SUB0021", second.Data.First().SubId);
+
+            var detail = await client.GetServiceDetail("SUB0004");
+            Assert.True(detail.Status);
+            Assert.Equal("Y", detail.Data!.ServiceEndedYn);
+        }
+
+        [Fact]
+        public async Task Requests_Without_A_Login_Are_Refused()
+        {
+            new AuthClient().Logout();
+            var list = await new ServiceClient().FetchServices();
+            Assert.False(list.Status);
+            Assert.Empty(list.Data);
+        }
+
+        [Fact]
+        public async Task Notices_List_And_Details_Including_One_That_Says_Error()
+        {
+            var client = new NoticeClient();
+            var list = await client.FetchNotices(1, 20);
+            Assert.Equal(20, list.Data.Count);
+            Assert.Equal(25, list.Data.First().No);
+
+            var detail = await client.FetchNoticeDetail(23);
+            Assert.Equal("guide.pdf", detail!.Data!.FileInfos.Single().FileName);
+            Assert.Equal("Error 코드 안내", detail.Data.NextNoticeData!.Title);
+
+            var errorNotice = await client.FetchNoticeDetail(24);
+            Assert.Contains("Error 691", errorNotice!.Data!.Content);
+
+            Assert.Null(await client.FetchNoticeDetail(999));
+        }
+
+        [Fact]
+        public async Task Version_Check_And_Updater_Hand_Off()
+        {
+            var version = await new UpdateClient().GetVersion();
+            Assert.Equal("1.0.0.0", version!.Version);
+
+            // After the set number of update tries the new updater replaces the old one
+            var baseDir = AppDomain.CurrentDomain.BaseDirectory;
+            File.WriteAllText(Path.Combine(baseDir, "TestUpdater.exe_new"), "new");
+            SecureSettings.Update(s => s.UpdateCount = 1);
+
+            await new SettingManager("LanleVex").CheckForUpdatesAsync("TestUpdater");
+
+            Assert.Equal("new", File.ReadAllText(Path.Combine(baseDir, "TestUpdater.exe")));
+            Assert.Equal(0, SecureSettings.Load().UpdateCount);
+        }
+
+        [Fact]
+        public async Task Error_Report_Reaches_The_Backend()
+        {
+            Assert.True(await new ConnectClient().SendErrorReport("VPN Connect Error", "L2TP", "test failure"));
+            Assert.Contains(TestBackend.Server.ErrorReports, r => (string)r["errorMessage"] == "test failure" && (string)r["os"] == "windows");
+        }
+    }
+}
