@@ -76,12 +76,12 @@ namespace LanleVex.App.Views
             base.OnClosing(e);
         }
 
-        public async Task NavigateToPage(UserControl page, bool isBackward = false)
+        public async Task NavigateToPage(UserControl page, bool isback = false)
         {
             // The current page is recorded before the slide starts, so it is already up to date
             // while the animation runs.
             App.State.CurrentPage = page;
-            await PageTransitionHelper.SlideTransitionAsync(ContentArea, page, isBackward);
+            await PageTransitionHelper.SlideTransitionAsync(ContentArea, page, isback);
         }
 
 

@@ -44,10 +44,8 @@ namespace LanleVex.App.Views
                 if(item.IsUsed == false)
                     return;
 
-                // The detail view is created once and then reused, so later clicks open the SubId
-                // of the first item that was clicked.
-                if (serviceDetailView == null)
-                    serviceDetailView = new ServiceDetailView(item.SubId);
+                // A new detail view for every click, so the clicked item's SubId opens.
+                serviceDetailView = new ServiceDetailView(item.SubId);
 
                 await main.NavigateToPage(serviceDetailView, isback: false);
             }

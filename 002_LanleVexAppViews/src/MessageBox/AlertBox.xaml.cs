@@ -10,14 +10,15 @@ namespace LanleVex.App.Views.MessageBox
     public partial class AlertBox : Window
     {
         /// <summary>
-        /// This overload never sets Owner, so UpdatePosition returns early and the box is not
-        /// centred. The title and message are also left empty.
+        /// Sets Owner like the other boxes, so the box is centred on it. The title and message
+        /// are left empty.
         /// </summary>
         public AlertBox(Window owner = null)
         {
             InitializeComponent();
 
             this.ShowInTaskbar = false;
+            if (owner != null) this.Owner = owner;
             this.Loaded += (_, __) =>
             {
                 UpdatePosition();
