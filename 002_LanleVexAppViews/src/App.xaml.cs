@@ -5,6 +5,7 @@ using System.Text;
 using System.Windows;
 using LanleVex.App.ViewModels;
 using LanleVex.App.Views;
+using Telsavex.Core.API;
 using Telsavex.Core.Models;
 using Telsavex.Core.Security;
 using Telsavex.Core.Services;
@@ -77,6 +78,7 @@ namespace LanleVex.App
             _notifyIcon.DoubleClick += (_, _) => ShowMainWindow();
             _notifyIcon.ContextMenuStrip = new System.Windows.Forms.ContextMenuStrip();
             _notifyIcon.ContextMenuStrip.Items.Add("열기", null, (_, _) => ShowMainWindow());
+            _notifyIcon.ContextMenuStrip.Items.Add("로그아웃", null, (_, _) => Logout());
             _notifyIcon.ContextMenuStrip.Items.Add("종료", null, (_, _) => Shutdown());
         }
 
@@ -87,6 +89,28 @@ namespace LanleVex.App
             window.Show();
             window.WindowState = WindowState.Normal;
             window.Activate();
+        }
+
+        /// <summary>
+        ///     토큰과 자동 로그인을 지우고 로그인 화면으로
+        /// </summary>
+        private void Logout()
+        {
+            if (!State.IsLogin) return;
+
+            new AuthClient().Logout();
+            SecureSettings.Update(s =>
+            {
+                s.IsAutoLogin = false;
+                s.AutoLoginId = null;
+            });
+            State.IsLogin = false;
+            State.CurrentUserId = null;
+
+            var mainWindow = MainWindow;
+            MainWindow = new LoginWindow();
+            MainWindow.Show();
+            mainWindow?.Close();
         }
 
         /// <summary>

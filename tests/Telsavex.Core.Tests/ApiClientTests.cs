@@ -80,6 +80,35 @@ namespace Telsavex.Core.Tests
         }
 
         [Fact]
+        public void Old_File_Clean_Up()
+        {
+            var baseDir = AppDomain.CurrentDomain.BaseDirectory;
+            var oldDir = Path.Combine(baseDir, "OldVersion", "Sub");
+            Directory.CreateDirectory(oldDir);
+            File.WriteAllText(Path.Combine(oldDir, "old.dll"), "old");
+            File.SetAttributes(Path.Combine(oldDir, "old.dll"), FileAttributes.ReadOnly);
+            File.WriteAllText(Path.Combine(baseDir, "old.txt"), "old");
+
+            var manager = new SettingManager("LanleVex");
+            manager.DeleteCurrentDirectoryFilesSafe("OldVersion");
+            manager.DeleteFiles(new[] { "", "missing.txt", "old.txt" });
+
+            Assert.False(Directory.Exists(Path.Combine(baseDir, "OldVersion")));
+            Assert.False(File.Exists(Path.Combine(baseDir, "old.txt")));
+        }
+
+        [Fact]
+        public async Task OpenVpn_Config_Is_Written_Once_Per_Line()
+        {
+            var (accessInfo, certPath) = await new ConnectClient().RequestVpnAccess(Constants.VPNProtocol.OpenVPN, "SUB0013");
+
+            Assert.Contains("\r\n", accessInfo!.Cert);
+            var written = File.ReadAllText(certPath);
+            Assert.DoesNotContain("\r\r", written);
+            Assert.Contains("remote 127.0.0.1 1194" + Environment.NewLine, written);
+        }
+
+        [Fact]
         public async Task Error_Report_Reaches_The_Backend()
         {
             Assert.True(await new ConnectClient().SendErrorReport("VPN Connect Error", "L2TP", "test failure"));

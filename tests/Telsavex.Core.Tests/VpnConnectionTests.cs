@@ -131,6 +131,9 @@ namespace Telsavex.Core.Tests
             Process.GetProcessesByName("ovpn").Single().Kill();
 
             Assert.Equal(new[] { VpnConnectionStatus.ForceDisconnected }, WaitFor(VpnConnectionStatus.ForceDisconnected, 60));
+            // the session is closed just after the event is raised
+            for (var i = 0; i < 20 && VpnConnection.Instance.IsConnected; i++)
+                await Task.Delay(100);
             Assert.False(VpnConnection.Instance.IsConnected);
         }
     }

@@ -9,61 +9,26 @@ namespace LanleVex.App.ViewModels
     /// <summary>
     ///     공지사항 목록; 최근 글은 new 표시
     /// </summary>
-    public class NoticeViewModel : ViewModelBase
+    public class NoticeViewModel : PagedListViewModel<ApiModels.Notice, NoticeItemModel>
     {
-        private const int PageSize = 20;
         private readonly NoticeClient _noticeClient = new NoticeClient();
-        private bool _isLoading;
-        private int _page;
-        private int _totalPages;
 
-        public ObservableCollection<NoticeItemModel> Notices { get; } = new ObservableCollection<NoticeItemModel>();
+        public ObservableCollection<NoticeItemModel> Notices => Items;
 
-        public bool IsLoading
-        {
-            get => _isLoading;
-            private set => Set(ref _isLoading, value);
-        }
+        public Task LoadNotices() => LoadPage(1, 20);
 
-        public bool IsMoreLoading { get; private set; }
+        public Task LoadNoticesMore() => LoadMore();
 
-        public async Task LoadNotices()
-        {
-            Notices.Clear();
-            await LoadPage(1);
-        }
+        protected override Task<ApiModels.ListResponse<ApiModels.Notice>> Fetch(int page, int size) => _noticeClient.FetchNotices(page, size);
 
-        public async Task LoadNoticesMore()
-        {
-            if (IsMoreLoading || _page >= _totalPages)
-                return;
-
-            IsMoreLoading = true;
-            await LoadPage(_page + 1);
-            IsMoreLoading = false;
-        }
-
-        private async Task LoadPage(int page)
-        {
-            IsLoading = true;
-            var response = await _noticeClient.FetchNotices(page, PageSize);
-
-            foreach (var notice in response.Data ?? new())
-                Notices.Add(ToItem(notice));
-
-            _page = page;
-            _totalPages = response.Pagination?.TotalPages ?? 0;
-            IsLoading = false;
-        }
-
-        public static NoticeItemModel ToItem(ApiModels.Notice notice)
+        protected override NoticeItemModel Convert(ApiModels.Notice source)
         {
             return new NoticeItemModel
             {
-                No = notice.No,
-                IsNew = DateUtils.IsNewContent(notice.RegDate),
-                Title = notice.Title,
-                RegDate = DateUtils.ToFormat(notice.RegDate, "yyyy.MM.dd")
+                No = source.No,
+                IsNew = DateUtils.IsNewContent(source.RegDate),
+                Title = source.Title,
+                RegDate = DateUtils.ToFormat(source.RegDate, "yyyy.MM.dd")
             };
         }
     }
