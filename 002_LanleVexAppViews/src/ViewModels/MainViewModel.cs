@@ -31,6 +31,10 @@ namespace LanleVex.App.ViewModels
             // 상태 알림은 VPN 쪽 스레드에서 오므로, 막지 않도록 UI 스레드에 넘김
             Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
             {
+                // 로그아웃 뒤 닫힌 메인 창의 view model 은 반응하지 않음
+                if (Application.Current.MainWindow?.DataContext != this)
+                    return;
+
                 switch (e.status)
                 {
                     case VpnConnectionStatus.Connecting:
