@@ -88,10 +88,17 @@ namespace Telsavex.Core.API
         /// </summary>
         protected void ProcessTokenRefresh(HttpResponseMessage response)
         {
-            if (response.Headers.TryGetValues(AccessTokenHeader, out var access))
-                AccessToken = access.FirstOrDefault() ?? string.Empty;
-            if (response.Headers.TryGetValues(RefreshTokenHeader, out var refresh))
-                RefreshToken = refresh.FirstOrDefault() ?? string.Empty;
+            var hasAccess = response.Headers.TryGetValues(AccessTokenHeader, out var access);
+            var hasRefresh = response.Headers.TryGetValues(RefreshTokenHeader, out var refresh);
+            if (!hasAccess && !hasRefresh)
+                return;
+
+            // 두 토큰을 한 번에 저장해 설정 파일을 한 번만 씀
+            SecureSettings.Update(s =>
+            {
+                if (hasAccess) s.AccessToken = access.FirstOrDefault() ?? string.Empty;
+                if (hasRefresh) s.RefreshToken = refresh.FirstOrDefault() ?? string.Empty;
+            });
         }
     }
 }
