@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Windows;
@@ -84,8 +85,14 @@ namespace LanleVex.App
 
         private void ShowMainWindow()
         {
+            // 시스템 닫기(Alt+F4)로 닫힌 창은 다시 보일 수 없으므로 새 창: 로그인 중이면 메인, 아니면 로그인
+            if (MainWindow == null || !Windows.OfType<Window>().Contains(MainWindow))
+            {
+                State.CurrentPage = null;
+                MainWindow = State.IsLogin ? new Views.MainWindow() : new LoginWindow();
+            }
+
             var window = MainWindow;
-            if (window == null) return;
             window.Show();
             window.WindowState = WindowState.Normal;
             window.Activate();
@@ -106,6 +113,7 @@ namespace LanleVex.App
             });
             State.IsLogin = false;
             State.CurrentUserId = null;
+            State.CurrentPage = null;
 
             var mainWindow = MainWindow;
             MainWindow = new LoginWindow();

@@ -54,16 +54,20 @@ namespace LanleVex.App.Views
         /// <param name="e"></param>
         private async void ScrollService_Change(object sender, ScrollChangedEventArgs e)
         {
-            // Changes caused by content growth or resizing are ignored; only user scrolling may
-            // trigger paging, so appending items does not chain further loads.
-            if (e.ExtentHeightChange != 0 || e.ViewportHeightChange != 0)
-                return;
-
             if (sender is not ScrollViewer scroll)
                 return;
 
-            // No scrollable range means nothing to page and avoids dividing by zero.
+            // Content that fits has no bottom to scroll to: load on until it fills the window or
+            // the last page is in (LoadNoticesMore stops there)
             if (scroll.ScrollableHeight == 0)
+            {
+                await _noticeViewModel.LoadNoticesMore();
+                return;
+            }
+
+            // Other changes caused by content growth or resizing are ignored; only user scrolling
+            // may trigger paging, so appending items does not chain further loads.
+            if (e.ExtentHeightChange != 0 || e.ViewportHeightChange != 0)
                 return;
 
             // Loads more only at the very bottom and while no load is in progress, so rapid scroll

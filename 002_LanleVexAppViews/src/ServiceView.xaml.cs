@@ -54,21 +54,24 @@ namespace LanleVex.App.Views
         }
 
         /// <summary>
-        /// Loads the next page when the list is scrolled to the bottom. IsMoreLoading stops a
-        /// second request while one is still running.
+        /// Loads the next page when the list is scrolled to the bottom, or while it still fits the
+        /// window. IsMoreLoading stops a second request while one is still running.
         /// </summary>
         private async void ScrollService_Change(object sender, ScrollChangedEventArgs e)
         {
-            // 내용 크기 변화로 발생한 이벤트는 무시
-            if (e.ExtentHeightChange != 0 || e.ViewportHeightChange != 0)
-                return;
-
             if (!(sender is ScrollViewer sv))
                 return;
 
-            // With ScrollableHeight at zero the division below would give NaN or infinity, so
-            // content that fits without scrolling never triggers paging.
+            // Content that fits has no bottom to scroll to: load on until it fills the window or
+            // the last page is in (LoadServicesMore stops there)
             if (sv.ScrollableHeight == 0)
+            {
+                await _serviceViewModel.LoadServicesMore();
+                return;
+            }
+
+            // 내용 크기 변화로 발생한 이벤트는 무시
+            if (e.ExtentHeightChange != 0 || e.ViewportHeightChange != 0)
                 return;
 
             // 맨 아래 도달 시 추가 로딩

@@ -58,8 +58,6 @@ namespace VendorBackend
             });
         }
 
-        public void Stop() => _listener.Close();
-
         private void Handle(HttpListenerContext context)
         {
             var request = context.Request;
@@ -82,6 +80,13 @@ namespace VendorBackend
                     if (path == "/api/login")
                     {
                         Login(response, (string)json["mberId"], (string)json["mberPw"]);
+                        return;
+                    }
+
+                    // The version is asked for at start, before anyone logs in
+                    if (request.HttpMethod == "GET" && path == "/api/v1/config/version")
+                    {
+                        Write(response, 200, Ok((JObject)_data["version"]));
                         return;
                     }
 
@@ -117,12 +122,8 @@ namespace VendorBackend
 
             switch (method + " " + path)
             {
-                case "GET /api/v1/member":
-                    return Ok(new JObject { ["mberId"] = user });
                 case "GET /api/v2/app/service":
-                    var connectType = query["connectType"];
-                    return Page(subscriptions.Where(s => string.IsNullOrEmpty(connectType) || (string)s["connectType"] == connectType)
-                        .Select(ToService).ToList(), query);
+                    return Page(subscriptions.Select(ToService).ToList(), query);
                 case "GET /api/v1/noti":
                     return Page(notices.Select(n => new JObject
                     {
@@ -144,8 +145,6 @@ namespace VendorBackend
                 case "POST /api/v1/app/error":
                     ErrorReports.Add(json);
                     return Ok(new JObject { ["code"] = "200", ["message"] = "received" });
-                case "GET /api/v1/config/version":
-                    return Ok((JObject)_data["version"]);
             }
 
             if (method == "GET" && parts.Length == 6 && path.StartsWith("/api/v2/app/service/"))
@@ -154,7 +153,7 @@ namespace VendorBackend
                 return service == null ? new JObject { ["status"] = false, ["data"] = null } : Ok(ToService(service));
             }
 
-            if (method == "GET" && (path.StartsWith("/api/v1/noti/") || path.StartsWith("/api/v1/app/noti/")) && int.TryParse(parts.Last(), out var no))
+            if (method == "GET" && path.StartsWith("/api/v1/app/noti/") && int.TryParse(parts.Last(), out var no))
                 return NoticeDetail(notices, no);
 
             return null;
@@ -235,6 +234,8 @@ namespace VendorBackend
                 access["cert"] = $"client\r\ndev tun\r\nproto udp\r\nremote {server} 1194\r\nauth-user-pass\r\nsetenv UV_ID {aid}\r\n<ca>\r\n{certificate.Replace("\n", "\r\n")}</ca>\r\n";
             else if (type == "ikev2")
                 access["cert"] = certificate;
+            else if (type == "l2tp")
+                access["cert"] = Guid.NewGuid().ToString("N").Substring(0, 12); // pre-shared key
             return Ok(access);
         }
 

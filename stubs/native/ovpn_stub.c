@@ -2,7 +2,7 @@
  * Stand-in for OpenVPN (Libs\OpenVpn\ovpn.exe), built natively so that it runs, is found by
  * process name and stops on Ctrl+C (SIGINT) as the real one does. It takes the arguments
  * OpenVpnManagement gives (--config, --remote, --auth-user-pass, --management host port pwfile),
- * serves the management interface on loopback (password, pid, state, signal, quit), and works out
+ * serves the management interface on loopback (password, pid, state, quit), and works out
  * its state from the config and the credentials: CONNECTED after a short handshake, or an
  * auth failure when the credentials are missing or not the user the config names (setenv UV_ID).
  */
@@ -113,12 +113,6 @@ static void serve_client(int fd)
                 {
                     state_line(state, sizeof state);
                     fprintf(out, "%s\r\nEND\r\n", state);
-                }
-                else if (strncmp(line, "signal ", 7) == 0)
-                {
-                    fprintf(out, "SUCCESS: signal %s thrown\r\n", line + 7);
-                    fflush(out);
-                    exit(0);
                 }
                 else if (strcmp(line, "quit") == 0)
                     break;

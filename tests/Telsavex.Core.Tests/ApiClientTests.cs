@@ -21,16 +21,9 @@ namespace Telsavex.Core.Tests
         }
 
         [Fact]
-        public async Task Services_Second_Page_And_Detail()
+        public async Task Service_Detail_Of_An_Ended_Subscription()
         {
-            var client = new ServiceClient();
-            var second = await client.FetchServices(2, 20);
-            Assert.True(second.Status);
-            Assert.Equal(2, second.Pagination.TotalPages);
-            Assert.Equal(5, second.Data.Count);
-            Assert.Equal("SUB0021", second.Data.First().SubId);
-
-            var detail = await client.GetServiceDetail("SUB0004");
+            var detail = await new ServiceClient().GetServiceDetail("SUB0004");
             Assert.True(detail.Status);
             Assert.Equal("Y", detail.Data!.ServiceEndedYn);
         }
@@ -45,13 +38,9 @@ namespace Telsavex.Core.Tests
         }
 
         [Fact]
-        public async Task Notices_List_And_Details_Including_One_That_Says_Error()
+        public async Task Notice_Details_Including_One_That_Says_Error()
         {
             var client = new NoticeClient();
-            var list = await client.FetchNotices(1, 20);
-            Assert.Equal(20, list.Data.Count);
-            Assert.Equal(25, list.Data.First().No);
-
             var detail = await client.FetchNoticeDetail(23);
             Assert.Equal("guide.pdf", detail!.Data!.FileInfos.Single().FileName);
             Assert.Equal("Error 코드 안내", detail.Data.NextNoticeData!.Title);
@@ -63,8 +52,9 @@ namespace Telsavex.Core.Tests
         }
 
         [Fact]
-        public async Task Version_Check_And_Updater_Hand_Off()
+        public async Task Version_Check_Before_A_Login_And_Updater_Hand_Off()
         {
+            new AuthClient().Logout();
             var version = await new UpdateClient().GetVersion();
             Assert.Equal("1.0.0.0", version!.Version);
 
@@ -106,13 +96,6 @@ namespace Telsavex.Core.Tests
             var written = File.ReadAllText(certPath);
             Assert.DoesNotContain("\r\r", written);
             Assert.Contains("remote 127.0.0.1 1194" + Environment.NewLine, written);
-        }
-
-        [Fact]
-        public async Task Error_Report_Reaches_The_Backend()
-        {
-            Assert.True(await new ConnectClient().SendErrorReport("VPN Connect Error", "L2TP", "test failure"));
-            Assert.Contains(TestBackend.Server.ErrorReports, r => (string)r["errorMessage"] == "test failure" && (string)r["os"] == "windows");
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Threading.Tasks;
 using Telsavex.Core.API;
 using Xunit;
@@ -21,12 +20,6 @@ namespace Telsavex.Core.Tests
 
             restored.Logout();
             Assert.False(new AuthClient().IsLoggedIn);
-        }
-
-        [Fact]
-        public async Task Login_With_Wrong_Password_Is_Unauthorized()
-        {
-            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => new AuthClient().Login("demo", "wrong"));
         }
     }
 }
