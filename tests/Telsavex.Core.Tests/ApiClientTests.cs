@@ -78,13 +78,16 @@ namespace Telsavex.Core.Tests
             File.WriteAllText(Path.Combine(oldDir, "old.dll"), "old");
             File.SetAttributes(Path.Combine(oldDir, "old.dll"), FileAttributes.ReadOnly);
             File.WriteAllText(Path.Combine(baseDir, "old.txt"), "old");
+            File.WriteAllText(Path.Combine(baseDir, "old.log"), "old");
 
             var manager = new SettingManager("LanleVex");
             manager.DeleteCurrentDirectoryFilesSafe("OldVersion");
+            manager.DeleteCurrentDirectoryFilesSafe("old.log", isDirectory: false);
             manager.DeleteFiles(new[] { "", "missing.txt", "old.txt" });
 
             Assert.False(Directory.Exists(Path.Combine(baseDir, "OldVersion")));
             Assert.False(File.Exists(Path.Combine(baseDir, "old.txt")));
+            Assert.False(File.Exists(Path.Combine(baseDir, "old.log")));
         }
 
         [Fact]

@@ -226,7 +226,7 @@ namespace Telsavex.Core.API
                     ["os"] = "windows",
                     ["osVersion"] = Environment.OSVersion.ToString() ?? string.Empty,
                     ["protocol"] = VpnConnection.Instance?.Session?.Protocol.ToString() ?? string.Empty,
-                    ["deviceName"] = SecureSettings.Options!.AppVersion ?? string.Empty,
+                    ["deviceName"] = Environment.MachineName ?? string.Empty,
                     ["srvType"] = VpnConnection.Instance?.Session?.SrvType
                         .ToString()?.ToLowerInvariant() ?? string.Empty,
                     ["pubIp"] = VpnConnection.Instance?.Session?.AccessInfo?.Pip ?? string.Empty

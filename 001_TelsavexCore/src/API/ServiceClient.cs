@@ -45,8 +45,9 @@ namespace Telsavex.Core.API
 
                 return ApiModels.ListResponse<ApiModels.Service>.Empty();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogManager.Instance.Log("FetchServices error: " + ex.Message);
                 return ApiModels.ListResponse<ApiModels.Service>.Empty();
             }
         }
@@ -72,8 +73,9 @@ namespace Telsavex.Core.API
 
                 return ApiModels.ObjectResponse<ApiModels.Service>.Empty();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogManager.Instance.Log("GetServiceDetail error: " + ex.Message);
                 return ApiModels.ObjectResponse<ApiModels.Service>.Empty();
             }
         }

@@ -217,14 +217,15 @@ namespace Telsavex.Core.Services
                     Directory.CreateDirectory(toolsFolder);
 
                 // The script joins its arguments into one line and prefixes the app name, so the
-                // pipe always receives "appName args..." as HandleCommand expects.
+                // pipe always receives "appName args..." as HandleCommand expects; it gives up after
+                // 5 s when no listener is running.
                 string command = $"@echo off\r\n" +
                     "powershell -NoProfile -Command \"" +
                     "$argsText = ''; " +
                     "foreach ($a in '%*'.Split(' ')) { $argsText += ('{0} ' -f $a) }; " +
                     "$argsText = $argsText.Trim(); " +
                     $"$pipe = New-Object System.IO.Pipes.NamedPipeClientStream('.', '{_pipeName}', [System.IO.Pipes.PipeDirection]::Out); " +
-                    "$pipe.Connect(); " +
+                    "$pipe.Connect(5000); " +
                     "$writer = New-Object System.IO.StreamWriter($pipe); " +
                     $"$writer.WriteLine('{_appName} ' + $argsText); " +
                     "$writer.Flush(); " +
@@ -327,8 +328,10 @@ namespace Telsavex.Core.Services
             catch (Exception ex)
             {
                 // Deleting in the catch stops one unreadable file from failing again on every
-                // poll.
-                File.Delete(commandPath);
+                // poll. A file still held open by its writer cannot be deleted yet and is read
+                // again on a later poll.
+                try { File.Delete(commandPath); }
+                catch (Exception deleteEx) { LogManager.Instance.Log($"Error in txtServer: {deleteEx.Message}"); }
                 LogManager.Instance.Log($"Error in txtServer: {ex.Message}");
             }
         }

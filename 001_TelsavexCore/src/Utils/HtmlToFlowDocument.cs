@@ -85,6 +85,11 @@ namespace Telsavex.Core.Utils
                     case "pre":
                         blocks.Add(ParsePre(child));
                         break;
+                    // Text outside a p or div, directly or inside an inline tag, gets its own paragraph.
+                    case "#text":
+                        if (!string.IsNullOrWhiteSpace(child.InnerText))
+                            blocks.Add(new Paragraph(new Run(child.InnerText)) { Margin = new Thickness(0) });
+                        break;
                     default:
                         ParseBlocks(child, blocks, maxImageWidth, baseFontSize);
                         break;

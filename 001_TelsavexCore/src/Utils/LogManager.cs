@@ -39,6 +39,8 @@ namespace Telsavex.Core.Utils
                 if (!Directory.Exists(dir))
                     Directory.CreateDirectory(dir);
 
+                // One writer at a time, so a second thread does not find the file in use.
+                lock (lockObject)
                 using (var sw = new StreamWriter(logFile, true))
                 {
                     sw.WriteLine($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] {message}");

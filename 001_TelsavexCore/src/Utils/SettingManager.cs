@@ -127,6 +127,14 @@ namespace Telsavex.Core.Utils
                 var currentPath = AppDomain.CurrentDomain.BaseDirectory;
                 var targetPath = Path.Combine(currentPath, targetName);
 
+                // A file name with isDirectory false deletes that file.
+                if (!isDirectory && File.Exists(targetPath))
+                {
+                    File.SetAttributes(targetPath, FileAttributes.Normal);
+                    File.Delete(targetPath);
+                    return;
+                }
+
                 if (!Directory.Exists(targetPath)) return;
                 foreach (var file in Directory.GetFiles(targetPath, "*", SearchOption.AllDirectories))
                 {

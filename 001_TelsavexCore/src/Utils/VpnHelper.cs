@@ -42,6 +42,8 @@ namespace Telsavex.Core.Utils
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
 
+                // The previous watcher's handle is released before it is replaced.
+                _watcherProcess?.Dispose();
                 _watcherProcess = new Process { StartInfo = psi };
                 _watcherProcess.Start();
             }

@@ -3,6 +3,7 @@ using Telsavex.Core.Security;
 using LanleVex.App.Services;
 using LanleVex.App.Services.Interface;
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
@@ -26,13 +27,15 @@ namespace LanleVex.App.Views.Fragments
             // 최초 표시
             ApplyCurrentPage();
 
-            // The handler stays subscribed to the app-wide state for the lifetime of App.State.
-            // Each new panel adds one more handler.
-            App.State.PropertyChanged += (_, e) =>
+            // The handler follows the app-wide state only while the panel is loaded, so a panel
+            // of a closed window is released.
+            PropertyChangedEventHandler onStateChanged = (_, e) =>
             {
                 if (e.PropertyName == nameof(App.State.CurrentPage))
                     ApplyCurrentPage();
             };
+            Loaded += (_, __) => { App.State.PropertyChanged += onStateChanged; ApplyCurrentPage(); };
+            Unloaded += (_, __) => App.State.PropertyChanged -= onStateChanged;
         }
 
         /// <summary>
@@ -84,9 +87,10 @@ namespace LanleVex.App.Views.Fragments
 
         private void HomePageLink_Click(object sender, RoutedEventArgs e)
         {
-            // A null HomeURL becomes an empty string, which Process.Start rejects with an
-            // exception instead of opening anything.
-            Process.Start(SecureSettings.Options.HomeURL ?? "");
+            // Without a HomeURL setting there is nothing to open.
+            if (string.IsNullOrWhiteSpace(SecureSettings.Options.HomeURL))
+                return;
+            Process.Start(SecureSettings.Options.HomeURL);
         }
     }
 }

@@ -326,7 +326,7 @@ public class OpenVpnConnector
                         CreateNoWindow = true//프로세스를 시작할 때 시스템의 프로세스가 새 창이 표시하지 않도록 하려면 이 속성을 true로 설정합니다. true가 설정 되면 프로세스의 StandardOutput 및 StandardError의 값은 ProcessStartInfo 개체에 리디렉션을 설정 되지 않은 경우 기본값으로 설정 됩니다.
                     };
 
-                    var runProc = new Process
+                    using var runProc = new Process
                     {
                         StartInfo = processStartInfo
                     };
@@ -348,7 +348,7 @@ public class OpenVpnConnector
                         CreateNoWindow = true//프로세스를 시작할 때 시스템의 프로세스가 새 창이 표시하지 않도록 하려면 이 속성을 true로 설정합니다. true가 설정 되면 프로세스의 StandardOutput 및 StandardError의 값은 ProcessStartInfo 개체에 리디렉션을 설정 되지 않은 경우 기본값으로 설정 됩니다.
                     };
 
-                    var proc = new Process
+                    using var proc = new Process
                     {
                         StartInfo = startInfo
                     };

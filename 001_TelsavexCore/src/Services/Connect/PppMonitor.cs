@@ -75,7 +75,7 @@ namespace Telsavex.Core.Services.Connect
                                 break;
 
                             // 잠깐 대기 후 재시도
-                            await Task.Delay(1000);  // 1초 대기
+                            await Task.Delay(1000, token);  // 1초 대기
                         }
 
                         // 연결됨 결합 조건
@@ -118,6 +118,13 @@ namespace Telsavex.Core.Services.Connect
                     catch (TaskCanceledException)
                     {
                         break;
+                    }
+                    catch (Exception ex)
+                    {
+                        // Any other failure is logged and the next tick tries again, so monitoring
+                        // does not end while the field stays set.
+                        LogManager.Instance.Log("PPP Monitor Message: " + ex.Message);
+                        await Task.Delay(intervalMs);
                     }
 
                 }

@@ -306,7 +306,7 @@ CustomDialDll=
 CustomDialFunc=
 CustomRasDialDll=
 ForceSecureCompartment=0
-DisableIKENameEkuCheck=1
+DisableIKENameEkuCheck=0
 AuthenticateServer=0
 ShareMsFilePrint=0
 BindMsNetClient=0
@@ -387,7 +387,7 @@ TryNextAlternateOnFail=1
                 if (VPNProtocol.PPTP.Equals(protocol))
                 {
                     vpnStrategy = "1";
-                    dataEncryption = "0";
+                    dataEncryption = "256";
                     devicePrefix = "WAN Miniport (PPTP)";
                 }
                 else if (VPNProtocol.L2TP.Equals(protocol))
