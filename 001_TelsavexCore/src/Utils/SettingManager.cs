@@ -130,8 +130,7 @@ namespace Telsavex.Core.Utils
                 // A file name with isDirectory false deletes that file.
                 if (!isDirectory && File.Exists(targetPath))
                 {
-                    File.SetAttributes(targetPath, FileAttributes.Normal);
-                    File.Delete(targetPath);
+                    DeleteFiles(new[] { targetName });
                     return;
                 }
 
