@@ -42,7 +42,7 @@ namespace LanleVex.App.ViewModels
                 IsUsed = isUsed,
                 IsExpiring = isUsed && DateUtils.IsReachedIncludingNDays(service.EndDate, 3),
                 IsConnected = isCurrent,
-                IsCurrnectConnected = isCurrent
+                IsCurrentConnected = isCurrent
             };
         }
     }

@@ -48,7 +48,7 @@ namespace Telsavex.Core.Services
         /// <summary>
         /// 현재 연결된 서비스 여부
         /// </summary>
-        public bool IsCurrnectConnected { get; set; }
+        public bool IsCurrentConnected { get; set; }
 
         /// <summary>
         /// 사용 가능기간 매우 임박 여부

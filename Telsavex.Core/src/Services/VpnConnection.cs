@@ -150,9 +150,9 @@ namespace Telsavex.Core.Services
                     return _currentSession.AccessInfo.Aid ?? string.Empty;
                 case "VPNPass":
                     return _currentSession.AccessInfo.Apw ?? string.Empty;
-                case "VpnPrivitKey":
+                case "VpnPrivateKey":
                     return _currentSession.AccessInfo.Cert ?? string.Empty;
-                case "VPNPupIp":
+                case "VPNPubIp":
                     return _currentSession.AccessInfo.Pip ?? string.Empty;
                 default:
                     return string.Empty;
@@ -451,7 +451,7 @@ namespace Telsavex.Core.Services
                         await RaiseStatusChanged(VpnConnectionStatus.Disconnecting, _beforeCurrentSession);
                     }
 
-                    await _openVpnConnector.OpenVpnDisconnet();
+                    await _openVpnConnector.OpenVpnDisconnect();
                 }
                 else if (_beforeCurrentSession.Protocol == VPNProtocol.L2TP || _beforeCurrentSession.Protocol == VPNProtocol.PPTP || _beforeCurrentSession.Protocol == VPNProtocol.IKEV2)
                 {
@@ -506,7 +506,6 @@ namespace Telsavex.Core.Services
         /// </summary>
         private async Task OnVpnStatusChange(object sender, (VpnConnectionStatus status, VpnSessionContext context) status)
         {
-            string nameTmp = sender is PppMonitor ? "PPP" : "OpenVpn";
             bool retrying = true;
 
             if (VpnConnectionStatus.Connected.Equals(status.status))
@@ -528,7 +527,7 @@ namespace Telsavex.Core.Services
             {
                 LogManager.Instance.Log($"[{status.context?.Protocol}] {_currentSession?.SubId} 연결 끊김");
 
-                if (nameTmp.Equals("PPP"))
+                if (sender is PppMonitor)
                 {
                     _pppMonitor?.StopMonitoring();
                 }
@@ -555,7 +554,7 @@ namespace Telsavex.Core.Services
                             await Task.Delay(2000);
 
                             bool? restart = await _connectClient.RestartStatus(subId);
-                            LogManager.Instance.Log($"재연결 시도 여부: {restart}"); ;
+                            LogManager.Instance.Log($"재연결 시도 여부: {restart}");
                             // A null answer is polled again inside the loop; only an explicit
                             // false stops reconnecting and is reported as ForceDisconnected.
                             if (restart != false)
@@ -573,7 +572,7 @@ namespace Telsavex.Core.Services
                                         {
                                             await Task.Delay(1000);
                                             restart = await _connectClient.RestartStatus(subId);
-                                            LogManager.Instance.Log($"재연결 시도 여부: {restart}"); ;
+                                            LogManager.Instance.Log($"재연결 시도 여부: {restart}");
                                         }
 
                                         VpnHelper.Exit();
@@ -603,7 +602,7 @@ namespace Telsavex.Core.Services
                                     }
                                     catch (Exception ex)
                                     {
-                                        LogManager.Instance.Log($@"재접속 {retryCount}회 오류 : {ex.Message}"); ;
+                                        LogManager.Instance.Log($@"재접속 {retryCount}회 오류 : {ex.Message}");
                                     }
                                 }
                             }

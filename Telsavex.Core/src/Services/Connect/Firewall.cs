@@ -18,10 +18,10 @@ namespace Telsavex.Core.Services.Connect
         {
             try
             {
-                Type progID = Type.GetTypeFromProgID("HNetCfg.FWRule");
-                Type type2 = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
-                INetFwRule fwRule = (INetFwRule)Activator.CreateInstance(progID);
-                INetFwPolicy2 policy = (INetFwPolicy2)Activator.CreateInstance(type2);
+                Type ruleType = Type.GetTypeFromProgID("HNetCfg.FWRule");
+                Type policyType = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
+                INetFwRule fwRule = (INetFwRule)Activator.CreateInstance(ruleType);
+                INetFwPolicy2 policy = (INetFwPolicy2)Activator.CreateInstance(policyType);
 
 
                 fwRule.ApplicationName = applicationFilePath;
@@ -49,14 +49,14 @@ namespace Telsavex.Core.Services.Connect
         {
             try
             {
-                Type progID = Type.GetTypeFromProgID("HNetCfg.FWRule");
-                Type type2 = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
-                INetFwRule fwRule = (INetFwRule)Activator.CreateInstance(progID);
-                INetFwPolicy2 policy = (INetFwPolicy2)Activator.CreateInstance(type2);
+                Type ruleType = Type.GetTypeFromProgID("HNetCfg.FWRule");
+                Type policyType = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
+                INetFwRule fwRule = (INetFwRule)Activator.CreateInstance(ruleType);
+                INetFwPolicy2 policy = (INetFwPolicy2)Activator.CreateInstance(policyType);
 
-                foreach (INetFwRule afwRule in policy.Rules)
+                foreach (INetFwRule rule in policy.Rules)
                 {
-                    if (afwRule.Name.Equals(applicationName))
+                    if (rule.Name.Equals(applicationName))
                     {
                         policy.Rules.Remove(applicationName);
                     }

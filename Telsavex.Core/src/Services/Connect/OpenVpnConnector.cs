@@ -16,7 +16,7 @@ using Telsavex.Core.Utils;
 namespace Telsavex.Core.Services.Connect;
 
 /// <summary>
-///     OPenVPN
+///     OpenVPN
 ///     생성 및 접속 종료 클래스
 /// </summary>
 public class OpenVpnConnector
@@ -46,7 +46,7 @@ public class OpenVpnConnector
     /// <summary>
     ///     Management 구간 점근 프로퍼티
     /// </summary>
-    public OpenVpnManagement Management => openVpnManagement ?? null;
+    public OpenVpnManagement Management => openVpnManagement;
 
     #region Process Ctrl 프로세스 Ctrl+C 처리
     //프로세스 기본핸들러 제어용
@@ -103,7 +103,7 @@ public class OpenVpnConnector
             openVpnManagement = new(_parent.GetAccessInfo("VPNDomain"), 1194,
                 _parent.GetOvpnPath(), _parent.GetAccessInfo("VPNID"),
                 _parent.GetAccessInfo("VPNPass"), authPath, passPath,
-                @"Libs\OpenVpn\" + "ovpn.exe");
+                @"Libs\OpenVpn\ovpn.exe");
 
 
             #region 연결 체크
@@ -185,10 +185,10 @@ public class OpenVpnConnector
     #region Ovpn End
 
     /// <summary>
-    /// OpenVpnDisconnet
+    /// OpenVpnDisconnect
     /// </summary>
     /// <returns></returns>
-    public async Task<bool> OpenVpnDisconnet()
+    public async Task<bool> OpenVpnDisconnect()
     {
 
         // If OpenVpnStart never ran, there is no management object, and nothing is stopped.
@@ -216,7 +216,7 @@ public class OpenVpnConnector
                 LogManager.Instance.Log("[실패] PID response timeout. ovpn.exe 강제 종료 시도.");
                 //연결 실패시 강제종료 이후 TapAdapter 재 설치
                 ForceKillovpn();
-                TapwindowInitialize();
+                ReinstallTapWindows();
                 return false;
             }
 
@@ -231,7 +231,7 @@ public class OpenVpnConnector
                 return false;
             }
 
-            System.Diagnostics.Process process = null;
+            Process process = null;
             try
             {
                 // GetProcessById throws when no process has this id, which is treated as already
@@ -294,9 +294,9 @@ public class OpenVpnConnector
     #region Private
 
     /// <summary>
-    /// Tapwindow 설치
+    /// TAP-Windows 재설치
     /// </summary>
-    private void TapwindowInitialize()
+    private void ReinstallTapWindows()
     {
         try
         {
@@ -306,20 +306,20 @@ public class OpenVpnConnector
             var tapinstallPath = Path.Combine(baseDir, "tapinstall.exe");
             var oemVistaPath = Path.Combine(baseDir, "OemVista.inf");
             // The same hardware id, tap0901, is used for the disable, remove and install steps.
-            var delName = "tap0901";
+            var hardwareId = "tap0901";
 
             if (File.Exists(tapinstallPath) && File.Exists(oemVistaPath))
             {
                 try
                 {
-                    #region Uninstall OldVerion TapWindows
+                    #region Uninstall OldVersion TapWindows
                     // The steps run in the order disable, remove, install. Exit codes and output
                     // are not examined, so each step runs whatever the previous one did.
                     ProcessStartInfo processStartInfo = new()
                     {
                         FileName = tapinstallPath,
                         Verb = "runas",
-                        Arguments = "disable " + delName,
+                        Arguments = "disable " + hardwareId,
                         RedirectStandardOutput = true,//표준 출력 스트림을 실행하는 프로그램 대신 읽을 수 있습니다.
                         RedirectStandardError = true, //표준 오류 스트림을 실행하는 프로그램 대신 읽을 수 있습니다.
                         UseShellExecute = false, //운영 체제 셸을 사용하여 프로세스를 시작할 수 있으므로 UseShellExecute 는 동사 속성을 설정하는 데 필요한 false로 설정해야 합니다. 자세한 내용은 ProcessStartInfo.Verb Property를 참조하세요.
@@ -336,12 +336,12 @@ public class OpenVpnConnector
                     var result = runProc.StandardOutput.ReadToEnd();//임시 저장Buffer 사용
                     var error = runProc.StandardError.ReadToEnd();//에러 정보 Buffer 사용
                     #endregion
-                    #region Remove OldVerion TapWindows
+                    #region Remove OldVersion TapWindows
                     ProcessStartInfo startInfo = new()
                     {
                         FileName = tapinstallPath,
                         Verb = "runas",
-                        Arguments = "remove " + delName,
+                        Arguments = "remove " + hardwareId,
                         RedirectStandardOutput = true,//표준 출력 스트림을 실행하는 프로그램 대신 읽을 수 있습니다.
                         RedirectStandardError = true, //표준 오류 스트림을 실행하는 프로그램 대신 읽을 수 있습니다.
                         UseShellExecute = false, //운영 체제 셸을 사용하여 프로세스를 시작할 수 있으므로 UseShellExecute 는 동사 속성을 설정하는 데 필요한 false로 설정해야 합니다. 자세한 내용은 ProcessStartInfo.Verb Property를 참조하세요.
@@ -377,7 +377,7 @@ public class OpenVpnConnector
                     #endregion
 
                     // The INF path is quoted because the base directory may contain spaces.
-                    var arguments = "install \"" + oemVistaPath + "\" tap0901";
+                    var arguments = "install \"" + oemVistaPath + "\" " + hardwareId;
                     ProcessStartInfo psi = new()
                     {
                         FileName = tapinstallPath,
@@ -414,7 +414,7 @@ public class OpenVpnConnector
         }
         catch (Exception e)
         {
-            LogManager.Instance.Log("TapwindowInitialize : " + e.Message);
+            LogManager.Instance.Log("ReinstallTapWindows : " + e.Message);
         }
     }
 

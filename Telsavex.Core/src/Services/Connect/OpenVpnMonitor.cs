@@ -43,7 +43,7 @@ public class OpenVpnMonitor
     /// <summary>
     ///     물리 핑 체크 시간
     /// </summary>
-    int pingTimeoutSecond = 1000;
+    int pingTimeoutMs = 1000;
 
     /// <summary>
     ///     OpenVPN 모니터 객체 생성
@@ -126,24 +126,24 @@ public class OpenVpnMonitor
                         lastState = currentState;
                         if (currentState)
                         {
-                            var protocol = new VpnSessionContext
+                            var session = new VpnSessionContext
                             {
-                                Protocol = VpnConnection.Instance?.Session?.Protocol ?? 0,
+                                Protocol = VpnConnection.Instance?.Session?.Protocol ?? VPNProtocol.EMPTY,
                                 SubId = VpnConnection.Instance?.Session?.SubId,
                                 SrvType = VpnConnection.Instance?.Session?.SrvType,
                                 AccessInfo = VpnConnection.Instance?.Session?.AccessInfo
                             };
-                            OnStatusChanged?.Invoke(this, (VpnConnectionStatus.Connected, protocol));
+                            OnStatusChanged?.Invoke(this, (VpnConnectionStatus.Connected, session));
                             }
                         else if (!string.IsNullOrWhiteSpace(VpnConnection.Instance?.Session?.SubId))
                         {
-                            var protocol = new VpnSessionContext
+                            var session = new VpnSessionContext
                             {
-                                Protocol = VpnConnection.Instance?.Session?.Protocol ?? 0,
+                                Protocol = VpnConnection.Instance?.Session?.Protocol ?? VPNProtocol.EMPTY,
                                 SubId = VpnConnection.Instance?.Session?.SubId,
                                 SrvType = VpnConnection.Instance?.Session?.SrvType,
                             };
-                            OnStatusChanged?.Invoke(this, (VpnConnectionStatus.Disconnected, protocol));
+                            OnStatusChanged?.Invoke(this, (VpnConnectionStatus.Disconnected, session));
                         }
                         else
                         {
@@ -197,7 +197,7 @@ public class OpenVpnMonitor
             {
                 // The ping timeout is in milliseconds. A failed ping or a ping exception falls
                 // through to the HTTP check.
-                var reply = await ping.SendPingAsync(SecureSettings.Options.PingTarget, pingTimeoutSecond);//최대 1초 대기
+                var reply = await ping.SendPingAsync(SecureSettings.Options.PingTarget, pingTimeoutMs);//최대 1초 대기
                 if (reply.Status == IPStatus.Success)
                 {
                     return true;

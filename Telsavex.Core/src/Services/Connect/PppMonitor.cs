@@ -20,7 +20,7 @@ namespace Telsavex.Core.Services.Connect
 
         public event EventHandler<(VpnConnectionStatus Status, VpnSessionContext Session)> OnStatusChanged;
         int httpTimeoutSecond = 3;
-        int pingTimeoutSecond = 2000;
+        int pingTimeoutMs = 2000;
         int connectTestRetryCount = 3;
 
         public PppMonitor(string entryName)
@@ -143,7 +143,7 @@ namespace Telsavex.Core.Services.Connect
             try
             {
                 using var ping = new Ping();
-                var reply = await ping.SendPingAsync(SecureSettings.Options.PingTarget, pingTimeoutSecond);
+                var reply = await ping.SendPingAsync(SecureSettings.Options.PingTarget, pingTimeoutMs);
                 if (reply.Status == IPStatus.Success) return true;
             }
             catch (Exception ex)

@@ -35,7 +35,7 @@ namespace Telsavex.Core.Services.Connect
                                   [MarshalAs(UnmanagedType.LPStr)] string path);
 
         private string pbkPath = string.Empty;
-        string CertPath = string.Empty;
+        private string certPath = string.Empty;
 
         public PppVpnConnector(VpnConnection parent)
         {
@@ -100,7 +100,7 @@ namespace Telsavex.Core.Services.Connect
                     ClearPreviousVpnData();
 
                     pbkPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Key", _parent.EntryName);
-                    CreatePbkFile(protocol: _parent.Session.Protocol, _parent.GetAccessInfo("VpnPrivitKey"));
+                    CreatePbkFile(protocol: _parent.Session.Protocol, _parent.GetAccessInfo("VpnPrivateKey"));
 
                     uint result = Connect(id: _parent.GetAccessInfo("VPNID"), password: _parent.GetAccessInfo("VPNPass"), gateway: _parent.GetAccessInfo("VPNDomain"),
                         _parent.EntryName, path: pbkPath);
@@ -223,8 +223,8 @@ namespace Telsavex.Core.Services.Connect
             try
             {
                 // 인증서 저장할 파일 경로
-                CertPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Key", "cert.crt");
-                File.WriteAllText(CertPath,certContent);
+                certPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Key", "cert.crt");
+                File.WriteAllText(certPath,certContent);
 
 
                 // 기존 인증서 삭제 (같은 Subject 찾아서)
@@ -235,7 +235,7 @@ namespace Telsavex.Core.Services.Connect
                 {
                     Certification.RemoveCertificate(StoreLocation.LocalMachine, StoreName.Root, existingCert);
                 }
-                Certification.InstallCertificate(StoreLocation.LocalMachine, StoreName.Root, CertPath, _parent.GetAccessInfo("VPNDomain"), true);
+                Certification.InstallCertificate(StoreLocation.LocalMachine, StoreName.Root, certPath, _parent.GetAccessInfo("VPNDomain"), true);
             }
             catch (Exception ex)
             {
@@ -406,8 +406,7 @@ TryNextAlternateOnFail=1
                 {
                     throw new Exception("Unsupported protocol.");
                 }
-                string Certpath = VPNProtocol.IKEV2.Equals(protocol)?CertPath : "";
-                return string.Format(pbkBoilerPlate, vpnStrategy, dataEncryption, devicePrefix, pskOrCert, Certpath,_parent.EntryName);
+                return string.Format(pbkBoilerPlate, vpnStrategy, dataEncryption, devicePrefix, pskOrCert, VPNProtocol.IKEV2.Equals(protocol) ? certPath : "", _parent.EntryName);
             }
             catch (Exception ex)
             {
@@ -424,9 +423,9 @@ TryNextAlternateOnFail=1
                 {
                     File.Delete(pbkPath);
                 }
-                if (File.Exists(CertPath))
+                if (File.Exists(certPath))
                 {
-                    File.Delete(CertPath);
+                    File.Delete(certPath);
                 }
             }
             catch (Exception e)
@@ -451,11 +450,11 @@ TryNextAlternateOnFail=1
                         LogManager.Instance.Log($"라우트 항목 삭제 완료: {existingRoute.DestinationIP}");
 
                         // 네트워크 인터페이스 리스트에서 어댑터 이름과 매칭되는 index 찾기
-                        var NetworkAdapterIndex = Ip4RouteTable.GetNetworkInterfaces().Where(x => x.Value.Name.Equals(strNetworkAdapterName)).FirstOrDefault();
+                        var networkAdapter = Ip4RouteTable.GetNetworkInterfaces().Where(x => x.Value.Name.Equals(strNetworkAdapterName)).FirstOrDefault();
 
-                        if (NetworkAdapterIndex.Value != null)
+                        if (networkAdapter.Value != null)
                         {
-                            int ifindex = NetworkAdapterIndex.Key;
+                            int ifindex = networkAdapter.Key;
                             LogManager.Instance.Log($"PPP 네트워크 어댑터 발견: {strNetworkAdapterName}, Index: {ifindex}");
 
                             // 명령 프로세스 실행 (cmd.exe)
