@@ -155,8 +155,6 @@ namespace Telsavex.Core.API
                     }
                 );
 
-                response ??= null;
-
                 // 정상 응답인 경우에만 처리
                 if (response is { Status: true, Data: not null })
                 {
@@ -237,8 +235,6 @@ namespace Telsavex.Core.API
                     HttpMethod.Post,
                     requestData
                 );
-
-                response ??= null;
 
                 return response?.Status ?? false;
             }

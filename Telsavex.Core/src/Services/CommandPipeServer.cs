@@ -210,7 +210,7 @@ namespace Telsavex.Core.Services
             try
             {
                 string exeDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                string toolsFolder = Path.Combine(Path.Combine(exeDirectory), "Bin");
+                string toolsFolder = Path.Combine(exeDirectory, "Bin");
                 string batchFilePath = Path.Combine(toolsFolder, _appName + ".bat");
 
                 if (!Directory.Exists(toolsFolder))
@@ -274,9 +274,8 @@ namespace Telsavex.Core.Services
             {
                 // A command file left over from an earlier run is deleted before polling starts so
                 // it is not executed on startup.
-                string commandPath = _commandPath;
-                if (File.Exists(commandPath))
-                    File.Delete(commandPath);
+                if (File.Exists(_commandPath))
+                    File.Delete(_commandPath);
 
                 var thread = new Thread(() =>
                 {
@@ -304,15 +303,14 @@ namespace Telsavex.Core.Services
         private void TxtServer()
         {
             var command = string.Empty;
-            string commandPath = _commandPath;
             try
             {
-                if (File.Exists(commandPath))
+                if (File.Exists(_commandPath))
                 {
-                    command = File.ReadAllText(commandPath);
+                    command = File.ReadAllText(_commandPath);
                     // Deleting right after reading makes each dropped file run at most once, even
                     // when HandleCommand fails later.
-                    File.Delete(commandPath);
+                    File.Delete(_commandPath);
                 }
                 else
                     return;
@@ -330,7 +328,7 @@ namespace Telsavex.Core.Services
                 // Deleting in the catch stops one unreadable file from failing again on every
                 // poll. A file still held open by its writer cannot be deleted yet and is read
                 // again on a later poll.
-                try { File.Delete(commandPath); }
+                try { File.Delete(_commandPath); }
                 catch (Exception deleteEx) { LogManager.Instance.Log($"Error in txtServer: {deleteEx.Message}"); }
                 LogManager.Instance.Log($"Error in txtServer: {ex.Message}");
             }
