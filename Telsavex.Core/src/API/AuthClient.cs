@@ -26,7 +26,7 @@ namespace Telsavex.Core.API
         /// </summary>
         public AuthClient()
         {
-            // ✅ 기존 토큰이 있으면 자동으로 로그인 상태로 복원
+            // 기존 토큰이 있으면 자동으로 로그인 상태로 복원
             IsLoggedIn = !string.IsNullOrEmpty(AccessToken) && !string.IsNullOrEmpty(RefreshToken);
         }
 

@@ -10,7 +10,7 @@ namespace Telsavex.Core.UiActions
     {
         public TEvent Event { get; }
         public TPayload Payload { get; }
-        // ★ 공용 Payload (원하면 string / object / int 등 자유)
+        // 공용 Payload (원하면 string / object / int 등 자유)
 
         public UiSignal(TEvent @event, TPayload payload = default)
         {

@@ -58,7 +58,7 @@ namespace Telsavex.Core.Utils
 
 
         /// <summary>
-        ///     남은 일수 계산 + 로직추가
+        ///     남은 일수 계산
         /// </summary>
         public static string GetRemainDays(
             string endDate,

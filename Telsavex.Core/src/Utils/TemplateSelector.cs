@@ -21,7 +21,7 @@ namespace Telsavex.Core.Utils
             if (TemplateRules.TryGetValue(type, out var rule))
                 return rule(item);
 
-            // 2) DataTemplate 키 자동 조회 (핵심)
+            // 2) DataTemplate 키 자동 조회
             if (container is FrameworkElement fe)
                 if (fe.TryFindResource(type) is DataTemplate template)
                     return template;
