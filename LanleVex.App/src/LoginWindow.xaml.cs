@@ -40,8 +40,8 @@ namespace LanleVex.App.Views
 
             LoginButton.Click += LoginButton_Click;
 
-            SignupLink.Click += SignupLink_MouseLeftButtonDown;
-            FindAccountLink.Click += FindAccountLink_MouseLeftButtonDown;
+            SignupLink.Click += SignupLink_Click;
+            FindAccountLink.Click += FindAccountLink_Click;
 
 
             UserIdBox.KeyDown += LoginView_KeyDown;
@@ -166,8 +166,8 @@ namespace LanleVex.App.Views
         {
             // The password is trimmed as well as the ID, so leading or trailing spaces never reach
             // the login call.
-            var id = UserIdBox.Text.Trim() ?? string.Empty;
-            var pw = PasswordBox.Password.Trim() ?? string.Empty;
+            var id = UserIdBox.Text.Trim();
+            var pw = PasswordBox.Password.Trim();
             var auto = AutoLoginCheck.IsChecked ?? false;
 
             await _loginViewModel?.Login(id, pw, false, auto);
@@ -192,19 +192,19 @@ namespace LanleVex.App.Views
         }
 
         // Signup 텍스트를 마우스로 클릭할 경우 동작이벤트
-        private void SignupLink_MouseLeftButtonDown(object sender, RoutedEventArgs e)
+        private void SignupLink_Click(object sender, RoutedEventArgs e)
         {
             Process.Start("https://www.vendor-portal.example/signup");
         }
 
         // 가입한 이메일 확인 텍스트를 마우스로 클릭할 경우 동작이벤트
-        private void FindAccountLink_MouseLeftButtonDown(object sender, RoutedEventArgs e)
+        private void FindAccountLink_Click(object sender, RoutedEventArgs e)
         {
             Process.Start("https://www.vendor-portal.example/user/find-id-pw");
         }
 
 
-        private void MiniMizeButton_Click(object sender, RoutedEventArgs e)
+        private void MinimizeButton_Click(object sender, RoutedEventArgs e)
         {
             Application.Current.MainWindow.WindowState = WindowState.Minimized;
         }

@@ -52,7 +52,7 @@ namespace LanleVex.App.Views
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private async void ScrollService_Change(object sender, ScrollChangedEventArgs e)
+        private async void ScrollNotice_Change(object sender, ScrollChangedEventArgs e)
         {
             if (sender is not ScrollViewer scroll)
                 return;
