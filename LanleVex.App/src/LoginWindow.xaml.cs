@@ -7,7 +7,6 @@ using LanleVex.App.Navigation;
 using LanleVex.App.ViewModels;
 using Telsavex.Core.UiActions;
 using Telsavex.Core.Utils;
-using LanleVex.App.Views.MessageBox;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
 using FocusManager = System.Windows.Input.FocusManager;

@@ -1,5 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
 using LanleVex.App.ViewModels;
 
 namespace LanleVex.App.Views

@@ -3,8 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using LanleVex.App.ViewModels;
 using Telsavex.Core.Services;
-using LanleVex.App.Views.MessageBox;
-using DataGrid = System.Windows.Controls.DataGrid;
 
 namespace LanleVex.App.Views
 {

@@ -1,6 +1,4 @@
 using System;
-using System.Windows;
-using System.Windows.Controls;
 using LanleVex.App.Services;
 using LanleVex.App.ViewModels;
 using Telsavex.Core.Utils;

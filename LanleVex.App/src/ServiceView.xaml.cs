@@ -1,9 +1,7 @@
-using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using LanleVex.App.ViewModels;
-using LanleVex.App.Navigation;
 
 namespace LanleVex.App.Views
 {

@@ -1,10 +1,6 @@
 using System.Reflection;
-using System.Windows;
-using System.Windows.Controls;
 using LanleVex.App.Services;
-using LanleVex.App.Utils;
 using LanleVex.App.ViewModels;
-using Telsavex.Core.Utils;
 
 namespace LanleVex.App.Views
 {

@@ -2,12 +2,10 @@ using LanleVex.App.Navigation;
 using Telsavex.Core.Security;
 using LanleVex.App.Services;
 using LanleVex.App.Services.Interface;
-using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
-using static LanleVex.App.Views.MessageBox.ConfirmBoxType1;
 
 namespace LanleVex.App.Views.Fragments
 {

@@ -1,8 +1,6 @@
 using Telsavex.Core.Services;
-using LanleVex.App.Services;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace LanleVex.App.Views.MessageBox
 {

@@ -1,15 +1,5 @@
-using Telsavex.Core.Security;
-using Telsavex.Core.Utils;
-using Microsoft.Win32;
-using Newtonsoft.Json;
-using System;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
-using System.Management;
 using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
 namespace Telsavex.Core.API
 {

@@ -1,7 +1,5 @@
-using Telsavex.Core.Security;
 using Telsavex.Core.Services;
 using Telsavex.Core.Utils;
-using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;

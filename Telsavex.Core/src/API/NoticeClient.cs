@@ -1,4 +1,3 @@
-using Telsavex.Core.Security;
 using Telsavex.Core.Utils;
 using Newtonsoft.Json;
 using System;

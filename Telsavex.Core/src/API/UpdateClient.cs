@@ -1,6 +1,4 @@
-using Telsavex.Core.Security;
 using Telsavex.Core.Utils;
-using Newtonsoft.Json;
 using System;
 using System.Net.Http;
 using System.Threading.Tasks;

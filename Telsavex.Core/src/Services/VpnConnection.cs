@@ -1,6 +1,5 @@
 using DotRas;
 using Telsavex.Core.API;
-using static Telsavex.Core.API.ApiModels;
 using Telsavex.Core.Constants;
 using Telsavex.Core.Models;
 using Telsavex.Core.Services.Connect;

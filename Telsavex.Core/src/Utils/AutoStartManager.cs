@@ -1,7 +1,4 @@
-using System;
 using System.Diagnostics;
-using System.Security.Principal;
-using Microsoft.Win32;
 
 namespace Telsavex.Core.Utils
 {

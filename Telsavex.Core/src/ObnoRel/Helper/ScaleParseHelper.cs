@@ -3,9 +3,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Interop;
-using System.Windows.Media;
 using Cursor = System.Windows.Forms.Cursor;
-using Size = System.Drawing.Size;
 
 namespace ObnoRel.Helper
 {

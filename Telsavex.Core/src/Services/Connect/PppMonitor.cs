@@ -5,7 +5,6 @@ using Telsavex.Core.Utils;
 using DotRas;
 using System;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Threading;

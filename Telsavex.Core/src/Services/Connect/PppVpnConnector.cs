@@ -2,18 +2,14 @@ using DotRas;
 
 using Telsavex.Core.API;
 using Telsavex.Core.Constants;
-using Telsavex.Core.Models;
 using Telsavex.Core.Utils;
 
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Threading.Tasks;
 
 namespace Telsavex.Core.Services.Connect
