@@ -40,13 +40,9 @@ namespace LanleVex.App.Views.MessageBox
         /// Cancel runs DisconnectAsync on a worker thread and does not close this box. Closing is
         /// left to whoever calls Close_Box.
         /// </summary>
-        private async void Confirm_Click(object sender, RoutedEventArgs e)
+        private async void Cancel_Click(object sender, RoutedEventArgs e)
         {
-            await Task.Run(async () =>
-            {
-                return await VpnConnection.Instance.DisconnectAsync();
-            });
-            
+            await Task.Run(() => VpnConnection.Instance.DisconnectAsync());
         }
 
         /// <summary>

@@ -26,11 +26,11 @@ namespace ObnoRel.Helper
 
         public static void getMouseCursorPosition(out System.Drawing.Point position)
         {
-            var position1 = Cursor.Position;
+            var cursorPosition = Cursor.Position;
             double x = 1;
             double y = 1;
             GetPresentationSource(ref x, ref y);
-            position = new System.Drawing.Point((int)(position1.X / x), (int)(position1.Y / y));
+            position = new System.Drawing.Point((int)(cursorPosition.X / x), (int)(cursorPosition.Y / y));
         }
 
         /// <summary>
