@@ -16,7 +16,7 @@ namespace Telsavex.Core.Services.Connect;
 
 /// <summary>
 ///     OpenVPN 연결 모니터링 클래스
-///     OvpnConnector 객체 주입
+///     OpenVpnConnector 객체 주입
 /// </summary>
 public class OpenVpnMonitor
 {
